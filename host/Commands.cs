@@ -208,10 +208,13 @@ namespace Host
                 var material = renderer ? renderer.sharedMaterial : null;
                 var p = piece.position;
                 output.WriteLine(string.Format(Invariant, "{0} | {1} | ({2:0.00}, {3:0.00}, {4:0.00}) | {5}",
-                    Path(piece), piece.gameObject.activeSelf, p.x, p.y, p.z,
+                    Path(piece), piece.gameObject.activeSelf, Tidy(p.x), Tidy(p.y), Tidy(p.z),
                     material ? "#" + ColorUtility.ToHtmlStringRGBA(material.color) : "-"));
             }
         }
+
+        // Rounded to the printed cents, with no minus on a zero.
+        static double Tidy(float v) => Math.Round(v, 2) + 0.0;
 
         static string Path(Transform t)
         {

@@ -22,12 +22,15 @@ namespace Host
 
         // Served level assets, made once per start and kept outside every scene.
         static M_Level.LevelAssetHolder alpha, beta, gamma, nullLevel;
+        static M_Gamemode standard, tester;
         internal static ButtonProbe Probe;
 
         /// <summary>Starts a fresh world with its config (and save) folder and returns the loaded plug-in.</summary>
         public static Studio Start(string configDir)
         {
             Loop.Reset();
+            GUIHost.Reset();
+            InputHost.Reset();
             configDir = Path.GetFullPath(configDir);
             Directory.CreateDirectory(configDir);
             Paths.ConfigPath = configDir;
@@ -35,10 +38,13 @@ namespace Host
             Screen.width = 1920; Screen.height = 1080;
             Application.isFocused = true;
             Application.KnownScenes.Add(Scene);
-            CL_GameManager.gamemode = null; CL_GameManager.showCursor = false;
+            CL_GameManager.showCursor = false;
+            CL_GameManager.playerDead = CL_GameManager.loading = CL_GameManager.hardmode = false;
             CL_SaveManager.loadSessionSaveOnLoad = false;
-            InputManager.hostDown.Clear(); InputManager.hostPressed.Clear();
+            InputManager.hostDown.Clear(); InputManager.hostPressed.Clear(); InputManager.hostReleased.Clear();
             MakeAssets();
+            // A run is under way in the standard mode.
+            CL_GameManager.gamemode = standard;
             Loop.BuildScene = Build;
             SceneManager.LoadScene(Scene);
             Loop.Frame();
@@ -61,8 +67,10 @@ namespace Host
             var floor = new GameObject("DEN_DeathFloor");
             floor.transform.position = new Vector3(0, -50, 0);
             DEN_DeathFloor.instance = floor.AddComponent<DEN_DeathFloor>();
-            CL_SaveManager.instance = new GameObject("CL_SaveManager").AddComponent<CL_SaveManager>();
-            CL_AssetManager.instance = new GameObject("CL_AssetManager").AddComponent<CL_AssetManager>();
+            new GameObject("CL_SaveManager").AddComponent<CL_SaveManager>();
+            var served = new GameObject("CL_AssetManager").AddComponent<CL_AssetManager>();
+            served.levelAssets.AddRange(new[] { alpha, beta, gamma, nullLevel });
+            served.gamemodeAssets.AddRange(new[] { standard, tester });
 
             // A workshop gamemode loads its playlist's first level alone; otherwise the default world.
             var levels = new List<WorldLoader.LevelInfo>();
@@ -74,17 +82,14 @@ namespace Host
             {
                 levels.Add(Load(alpha, Vector3.zero));
                 levels.Add(Load(beta, BetaOrigin));
-                levels.Add(new WorldLoader.LevelInfo(Hall(), null));
+                levels.Add(new WorldLoader.LevelInfo { level = Hall() });
             }
             var loader = new GameObject("WorldLoader").AddComponent<WorldLoader>();
-            WorldLoader.instance = loader;
             loader.currentBranch = new WorldLoader.BranchInfo { levelTracker = levels, currentLevel = levels[0] };
 
+            // The game manager's Awake initialises the globals and takes the player made before it.
             var player = Player();
-            var game = new GameObject("CL_GameManager").AddComponent<CL_GameManager>();
-            CL_GameManager.gMan = game;
-            game.localPlayer = player;
-            game.InitializeGlobals();
+            new GameObject("CL_GameManager").AddComponent<CL_GameManager>();
 
             if (CL_SaveManager.loadSessionSaveOnLoad) CL_SaveManager.instance.LoadSession();
             var spawn = levels[0].GetLevel().spawnPosition;
@@ -96,7 +101,7 @@ namespace Host
         {
             var level = Object.Instantiate(asset.level, origin, Quaternion.identity);
             level.name = asset.level.name;
-            return new WorldLoader.LevelInfo(level, asset);
+            return new WorldLoader.LevelInfo { level = level, levelAsset = asset };
         }
 
         /// <summary>The player: feet at (0,0,-3), eye camera at 1.6 m looking +Z, two hands.</summary>
@@ -114,12 +119,8 @@ namespace Host
             var player = body.AddComponent<ENT_Player>();
             player.cCon = control;
             player.cam = eye.AddComponent<Camera>();
-            player.hands = new[]
-            {
-                new ENT_Player.Hand { fireButton = "Fire1", throwButton = "Throw1" },
-                new ENT_Player.Hand { fireButton = "Fire2", throwButton = "Throw2" },
-            };
-            ENT_Player.playerObject = player;
+            player.hands.Add(new ENT_Player.Hand { fireButton = "Fire1", throwButton = "Throw1" });
+            player.hands.Add(new ENT_Player.Hand { fireButton = "Fire2", throwButton = "Throw2" });
             return player;
         }
 
@@ -132,12 +133,10 @@ namespace Host
             none.levelName = "MX_Level_Null";
             none.gameObject.MarkAsset();
             nullLevel = Holder("MX_Level_Null", none);
-            CL_AssetManager.levelAssets = new List<M_Level.LevelAssetHolder> { alpha, beta, gamma, nullLevel };
-
-            var tester = ScriptableObject.CreateInstance<M_Gamemode>();
+            standard = ScriptableObject.CreateInstance<M_Gamemode>();
+            standard.name = "GM_Standard";
+            tester = ScriptableObject.CreateInstance<M_Gamemode>();
             tester.name = "GM_Level_Tester";
-            tester.playlistLevelAssets = new List<M_Level.LevelAssetHolder>();
-            CL_AssetManager.gamemodeAssets = new List<M_Gamemode> { tester };
 
             var database = ScriptableObject.CreateInstance<WKAssetDatabase>();
             database.name = "WK_AssetDatabase";
