@@ -63,10 +63,11 @@ namespace Host
         {
             if (scene != Scene) return;
             new GameObject("EventSystem").AddComponent<EventSystem>();
-            FXManager.fxMan = new GameObject("FXManager").AddComponent<FXManager>();
+            // The game's managers set their singletons in Awake.
+            new GameObject("FXManager").AddComponent<FXManager>();
             var floor = new GameObject("DEN_DeathFloor");
             floor.transform.position = new Vector3(0, -50, 0);
-            DEN_DeathFloor.instance = floor.AddComponent<DEN_DeathFloor>();
+            floor.AddComponent<DEN_DeathFloor>();
             new GameObject("CL_SaveManager").AddComponent<CL_SaveManager>();
             var served = new GameObject("CL_AssetManager").AddComponent<CL_AssetManager>();
             served.levelAssets.AddRange(new[] { alpha, beta, gamma, nullLevel });
@@ -92,7 +93,7 @@ namespace Host
             new GameObject("CL_GameManager").AddComponent<CL_GameManager>();
 
             if (CL_SaveManager.loadSessionSaveOnLoad) CL_SaveManager.instance.LoadSession();
-            var spawn = levels[0].GetLevel().spawnPosition;
+            var spawn = loader.currentBranch.currentLevel.GetLevel().spawnPosition;
             player.Teleport(spawn.position, spawn.rotation, false);
         }
 
@@ -108,12 +109,10 @@ namespace Host
         static ENT_Player Player()
         {
             var body = new GameObject("Player");
-            body.tag = "Player";
             body.transform.position = new Vector3(0, 0, -3);
             var control = body.AddComponent<CharacterController>();
             control.radius = 0.3f; control.height = 1.8f; control.center = new Vector3(0, 0.9f, 0);
             var eye = new GameObject("Main Camera");
-            eye.tag = "MainCamera";
             eye.transform.SetParent(body.transform, false);
             eye.transform.localPosition = new Vector3(0, 1.6f, 0);
             var player = body.AddComponent<ENT_Player>();
