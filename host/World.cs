@@ -39,6 +39,9 @@ namespace Host
             Application.isFocused = true;
             Application.KnownScenes.Add(Scene);
             CL_GameManager.showCursor = false;
+            // In play the game keeps the cursor locked and hidden; the console starts closed, the mouse still.
+            Cursor.lockState = CursorLockMode.Locked; Cursor.visible = false;
+            CommandConsole.consoleVisible = false; InputManager.hostLook = Vector2.zero;
             CL_GameManager.playerDead = CL_GameManager.loading = CL_GameManager.hardmode = false;
             CL_SaveManager.loadSessionSaveOnLoad = false;
             InputManager.hostDown.Clear(); InputManager.hostPressed.Clear(); InputManager.hostReleased.Clear();
