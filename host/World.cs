@@ -141,10 +141,15 @@ namespace Host
             database.name = "WK_AssetDatabase";
             var held = new GameObject("Hammer_Held").AddComponent<HandItem_Melee>();
             held.gameObject.MarkAsset();
+            var crowbar = new GameObject("Crowbar_Held").AddComponent<HandItem_Melee>();
+            crowbar.gameObject.MarkAsset();
             database.itemPrefabs = new List<GameObject>
             {
                 ItemPrefab("Item_Milk", "Milk", null, new Vector3(0.1f, 0.1965f, 0.07f), new Color(0.95f, 0.95f, 0.92f)).gameObject,
                 ItemPrefab("Item_Hammer", "Hammer", held, new Vector3(0.12f, 0.35f, 0.04f), new Color(0.45f, 0.45f, 0.5f)).gameObject,
+                // An item and a weapon that no catalog row names, for the catalog to discover.
+                ItemPrefab("Item_Canteen", "Canteen", null, new Vector3(0.1f, 0.2f, 0.1f), new Color(0.3f, 0.4f, 0.25f)).gameObject,
+                ItemPrefab("Item_Crowbar", "Crowbar", crowbar, new Vector3(0.05f, 0.6f, 0.03f), new Color(0.7f, 0.1f, 0.1f)).gameObject,
             };
             var carabiner = ScriptableObject.CreateInstance<Trinket>();
             carabiner.name = "Trinket_Carabiner";
@@ -158,7 +163,19 @@ namespace Host
             chalk.title = "Climbing chalk";
             var icon = Plain("Trinket_Chalk_Icon", 64, new Color32(235, 235, 225, 255));
             chalk.icon = Sprite.Create(icon, new Rect(0, 0, 64, 64), new Vector2(0.5f, 0.5f));
-            database.trinketAssets = new List<Trinket> { carabiner, chalk };
+            // Two trinkets no catalog row names: one granting its item, one with only an icon.
+            var compass = ScriptableObject.CreateInstance<Trinket>();
+            compass.name = "Trinket_Compass";
+            compass.itemsToGrant = new List<Item_Object>
+            {
+                ItemPrefab("Item_Trinket_Compass", "Compass", null, new Vector3(0.05f, 0.02f, 0.05f), new Color(0.8f, 0.7f, 0.2f)),
+            };
+            var whistle = ScriptableObject.CreateInstance<Trinket>();
+            whistle.name = "Trinket_Whistle";
+            whistle.title = "Whistle";
+            var whistleIcon = Plain("Trinket_Whistle_Icon", 64, new Color32(60, 120, 220, 255));
+            whistle.icon = Sprite.Create(whistleIcon, new Rect(0, 0, 64, 64), new Vector2(0.5f, 0.5f));
+            database.trinketAssets = new List<Trinket> { carabiner, chalk, compass, whistle };
             CL_AssetManager.baseDatabase = database;
             Resources.Register("WK_AssetDatabase", database);
         }
@@ -215,6 +232,8 @@ namespace Host
             Prop(root, "Prop_Button_Arrow_Left", 0, new Vector3(0.1f, 0.1f, 0.03f), new Color(0.6f, 0.6f, 0.6f));
             Prop(root, "SmallPlantPot_02", 2, new Vector3(0.3f, 0.3f, 0.3f), new Color(0.7f, 0.4f, 0.25f));
             Prop(root, "L_SmallBush", 4, new Vector3(0.6f, 0.5f, 0.6f), new Color(0.2f, 0.55f, 0.2f));
+            // A prop no catalog row names, for the catalog to discover.
+            Prop(root, "Prop_Stool_01", 8, new Vector3(0.4f, 0.45f, 0.4f), new Color(0.55f, 0.35f, 0.15f));
             // The poster's picture sits on its child "Model", a textured thin board.
             var poster = new GameObject("poster-64x64-staycalm");
             poster.transform.SetParent(root.transform, false);
@@ -229,7 +248,7 @@ namespace Host
         }
 
         /// <summary>A prop object named like its mesh, standing on the hall floor at local x.</summary>
-        static void Prop(GameObject hall, string name, float x, Vector3 size, Color color)
+        internal static void Prop(GameObject hall, string name, float x, Vector3 size, Color color)
         {
             var prop = new GameObject(name);
             prop.transform.SetParent(hall.transform, false);
