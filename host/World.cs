@@ -92,9 +92,10 @@ namespace Host
             var player = Player();
             new GameObject("CL_GameManager").AddComponent<CL_GameManager>();
 
-            if (CL_SaveManager.loadSessionSaveOnLoad) CL_SaveManager.instance.LoadSession();
             var spawn = loader.currentBranch.currentLevel.GetLevel().spawnPosition;
             player.Teleport(spawn.position, spawn.rotation, false);
+            // A loaded session then puts the player back where the run was saved.
+            if (CL_SaveManager.loadSessionSaveOnLoad) CL_SaveManager.instance.LoadSession();
         }
 
         /// <summary>Places a copy of a level asset in the scene under the asset's own name.</summary>

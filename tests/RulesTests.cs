@@ -198,6 +198,8 @@ namespace Safehouse.Tests
         {
             var dir = TempDir();
             string changed = null;
+            // A plug-in left by an earlier world test would own the button.
+            WKModUI.SharedLanguage.Disconnect(Studio.Id);
             WKModUI.SharedLanguage.Disconnect("unknown");
             WKModUI.SharedLanguage.Connect("a", s => changed = s, () => true, "russian", null, () => WKModUI.SharedLanguageConfig.Open(dir), null);
             Assert.Equal("ru", WKModUI.SharedLanguage.Current);
