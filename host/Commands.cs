@@ -196,13 +196,18 @@ namespace Host
             output.WriteLine(name + " down=" + (read != null && read.Down) + " pressed=" + (read != null && read.Pressed));
         }
 
-        /// <summary>Each decoration under the current room: path, active, world position, first material colour.</summary>
+        /// <summary>Each object under the current room's decorations, children after their parent: path, active, world position, first material colour.</summary>
         void Objects()
         {
             var room = Rooms.Current;
             var root = room ? room.transform.Find("Safehouse Studio") : null;
             if (!root) { output.WriteLine("no decorations"); return; }
-            foreach (Transform piece in root)
+            Objects(root);
+        }
+
+        void Objects(Transform parent)
+        {
+            foreach (Transform piece in parent)
             {
                 var renderer = piece.GetComponentInChildren<Renderer>(true);
                 var material = renderer ? renderer.sharedMaterial : null;
@@ -210,6 +215,7 @@ namespace Host
                 output.WriteLine(string.Format(Invariant, "{0} | {1} | ({2:0.00}, {3:0.00}, {4:0.00}) | {5}",
                     Path(piece), piece.gameObject.activeSelf, Tidy(p.x), Tidy(p.y), Tidy(p.z),
                     material ? "#" + ColorUtility.ToHtmlStringRGBA(material.color) : "-"));
+                Objects(piece);
             }
         }
 

@@ -117,6 +117,8 @@ namespace Host
             eye.transform.localPosition = new Vector3(0, 1.6f, 0);
             var player = body.AddComponent<ENT_Player>();
             player.cCon = control;
+            // The player grabs, steps and jumps on surfaces of the Default layer.
+            player.interactMask = player.stepMask = player.jumpMask = 1;
             player.cam = eye.AddComponent<Camera>();
             player.hands.Add(new ENT_Player.Hand { fireButton = "Fire1", throwButton = "Throw1" });
             player.hands.Add(new ENT_Player.Hand { fireButton = "Fire2", throwButton = "Throw2" });
@@ -161,6 +163,13 @@ namespace Host
             database.trinketAssets = new List<Trinket> { carabiner, chalk };
             CL_AssetManager.baseDatabase = database;
             Resources.Register("WK_AssetDatabase", database);
+
+            // The game's outline shader and the loaded material its highlighted objects wear.
+            var outline = new Shader("Dark Machine/SHDR_Outline")
+                .AddProperty("_Color", UnityEngine.Rendering.ShaderPropertyType.Color)
+                .AddProperty("_OutlineWidth", UnityEngine.Rendering.ShaderPropertyType.Float, number: 0.01f);
+            Shader.Register(outline);
+            new Material(outline) { name = "MAT_Outline", color = new Color(1f, 0.9f, 0.5f) };
         }
 
         static M_Level.LevelAssetHolder Holder(string id, M_Level level)

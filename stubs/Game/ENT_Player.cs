@@ -19,9 +19,27 @@ public class ENT_Player : GameEntity
     /// <summary>True while the game has the player busy (returned by IsInteractionLocked).</summary>
     public bool interactionLocked;
 
+    // How far a hand reaches from the eye to grip a handhold.
+    private const float GripReach = 2f;
+
     private void Awake()
     {
         playerObject = this;
+    }
+
+    /// <summary>
+    /// The hands read their fire buttons each frame: a press grips the handhold the camera aims at
+    /// (on the interact mask, within reach); letting go of the button or a forced drop releases it.
+    /// </summary>
+    private void Update()
+    {
+        foreach (var hand in hands)
+        {
+            var fire = InputManager.GetButton(hand.fireButton);
+            if (hand.holding && (!fire.Pressed || !hand.holding.held)) { hand.holding.held = false; hand.holding = null; }
+            if (fire.Down && !hand.holding && cam && Physics.Raycast(cam.transform.position, cam.transform.forward, out var hit, GripReach, interactMask.value) &&
+                hit.collider.TryGetComponent(out CL_Handhold hold)) { hand.holding = hold; hold.held = true; }
+        }
     }
 
     /// <summary>Moves the player's body to pos facing rot. There is no velocity here to keep or drop.</summary>
@@ -54,5 +72,7 @@ public class ENT_Player : GameEntity
     {
         public string fireButton;
         public string throwButton;
+        /// <summary>The handhold this hand grips, if any.</summary>
+        public CL_Handhold holding;
     }
 }

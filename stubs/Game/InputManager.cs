@@ -2,6 +2,7 @@
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
+using UnityEngine.InputSystem;
 
 /// <summary>Reports the game's buttons and look input from the state the host sets each frame.</summary>
 public static class InputManager
@@ -34,8 +35,10 @@ public static class InputManager
     {
         if (name == null) return null;
         if (!buttons.TryGetValue(name, out var button)) buttons[name] = button = new ButtonInput { name = name, action = name };
-        button.Down = hostPressed.Contains(name);
-        button.Pressed = button.Down || hostDown.Contains(name);
+        // As in the engine's default input axes, the hands' Fire1 and Fire2 are also the left and right mouse buttons.
+        var mouse = name == "Fire1" ? Mouse.current.leftButton : name == "Fire2" ? Mouse.current.rightButton : null;
+        button.Down = hostPressed.Contains(name) || (mouse != null && mouse.wasPressedThisFrame);
+        button.Pressed = button.Down || hostDown.Contains(name) || (mouse != null && mouse.isPressed);
         button.Up = hostReleased.Contains(name);
         return button;
     }
