@@ -73,7 +73,7 @@ namespace Safehouse.Tests
             Assert.Contains("| Retry pending\n", game.Run("screen"));
             Assert.Contains("Catalog preview arrow_left: Both catalog passes returned blank", game.Log);
             var trinkets = game.Run("click Trinkets", "screen");
-            Assert.Contains("| Available models: 1\n", trinkets);
+            Assert.Contains("| Available models: 2\n", trinkets);
             Assert.Contains("| Carabiner\n", trinkets);
 
             // Search across every shelf; е finds ё ("Нарядная ёлка") as well as "стрелка".
@@ -86,7 +86,7 @@ namespace Safehouse.Tests
             Assert.DoesNotContain("Across all categories", cleared);
             Assert.Contains("| No matches\n", game.Run("click [field Studio search]", "type qqq", "screen"));
             var many = game.Run("type \\b\\b\\be", "screen");
-            Assert.Contains("| Across all categories · 20\n", many);
+            Assert.Contains("| Across all categories · 23\n", many);
             Assert.Contains("| 2 / 3\n", game.Run("click ›", "screen"));
         }
 
