@@ -238,6 +238,7 @@ namespace Host
             root.transform.position = HallOrigin;
             var level = root.AddComponent<M_Level>();
             level.levelName = "Hall_Props";
+            level.localBounds = new Bounds(new Vector3(0, 1.5f, 0), new Vector3(20, 3, 10));
             Prop(root, "ChristmasTree", -8, new Vector3(1f, 1.68f, 1f), new Color(0.1f, 0.45f, 0.2f));
             Prop(root, "Prop_DeskLamp_01", -6, new Vector3(0.15f, 0.25f, 0.15f), new Color(0.9f, 0.8f, 0.3f));
             Prop(root, "L_Desk", -4, new Vector3(1.2f, 0.75f, 0.6f), new Color(0.45f, 0.3f, 0.2f));

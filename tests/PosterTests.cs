@@ -99,10 +99,8 @@ namespace Safehouse.Tests
             Assert.Equal(16f / 9f, size.x / size.y, 3);
             Assert.Equal(8, model.GetComponent<MeshRenderer>().sharedMaterial.mainTexture.width);
 
-            // Outside a room the button saves the crop beside the image. The stand-in world loader
-            // does not follow the player, so the hall is made the current level here.
+            // Outside a room the button saves the crop beside the image.
             game.Run("goto 40 0 0");
-            Resources.FindObjectsOfTypeAll<M_Level>().Single(l => l.name == "Hall_Props").SetAsCurrentLevel();
             var saving = game.Run("press B", "click Search items", "type custom poster", "click ›", "click sunset", "click 1:1", "screen");
             Assert.Contains("| Save crop\n", saving);
             Assert.Contains("| Crop saved in catalog\n", game.Run("click Save crop", "screen"));

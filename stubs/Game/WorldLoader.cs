@@ -13,6 +13,22 @@ public class WorldLoader : MonoBehaviour
         instance = this;
     }
 
+    /// <summary>The loaded level the player stands in becomes the current one, as the player walks between levels.</summary>
+    private void Update()
+    {
+        var player = ENT_Player.playerObject;
+        if (!player) return;
+        foreach (var info in currentBranch.levelTracker)
+        {
+            var level = info?.GetLevel();
+            if (level && level.gameObject.activeInHierarchy && level.GetLocalBounds().Contains(level.transform.InverseTransformPoint(player.transform.position)))
+            {
+                currentBranch.currentLevel = info;
+                return;
+            }
+        }
+    }
+
     public class BranchInfo
     {
         public LevelInfo currentLevel;
