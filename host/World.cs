@@ -157,30 +157,13 @@ namespace Host
                 ItemPrefab("Item_Canteen", "Canteen", null, new Vector3(0.1f, 0.2f, 0.1f), new Color(0.3f, 0.4f, 0.25f)).gameObject,
                 ItemPrefab("Item_Crowbar", "Crowbar", crowbar, new Vector3(0.05f, 0.6f, 0.03f), new Color(0.7f, 0.1f, 0.1f)).gameObject,
             };
-            var carabiner = ScriptableObject.CreateInstance<Trinket>();
-            carabiner.name = "Trinket_Carabiner";
-            carabiner.title = "Carabiner";
-            carabiner.itemsToGrant = new List<Item_Object>
-            {
-                ItemPrefab("Item_Trinket_Carabiner", "Carabiner", null, new Vector3(0.06f, 0.1f, 0.015f), new Color(0.8f, 0.3f, 0.2f)),
-            };
-            var chalk = ScriptableObject.CreateInstance<Trinket>();
-            chalk.name = "Trinket_Chalk";
-            chalk.title = "Climbing chalk";
-            var icon = Plain("Trinket_Chalk_Icon", 64, new Color32(235, 235, 225, 255));
-            chalk.icon = Sprite.Create(icon, new Rect(0, 0, 64, 64), new Vector2(0.5f, 0.5f));
+            var carabiner = Trinket("Trinket_Carabiner", "Carabiner",
+                ItemPrefab("Item_Trinket_Carabiner", "Carabiner", null, new Vector3(0.06f, 0.1f, 0.015f), new Color(0.8f, 0.3f, 0.2f)), default);
+            var chalk = Trinket("Trinket_Chalk", "Climbing chalk", null, new Color32(235, 235, 225, 255));
             // Two trinkets no catalog row names: one granting its item, one with only an icon.
-            var compass = ScriptableObject.CreateInstance<Trinket>();
-            compass.name = "Trinket_Compass";
-            compass.itemsToGrant = new List<Item_Object>
-            {
-                ItemPrefab("Item_Trinket_Compass", "Compass", null, new Vector3(0.05f, 0.02f, 0.05f), new Color(0.8f, 0.7f, 0.2f)),
-            };
-            var whistle = ScriptableObject.CreateInstance<Trinket>();
-            whistle.name = "Trinket_Whistle";
-            whistle.title = "Whistle";
-            var whistleIcon = Plain("Trinket_Whistle_Icon", 64, new Color32(60, 120, 220, 255));
-            whistle.icon = Sprite.Create(whistleIcon, new Rect(0, 0, 64, 64), new Vector2(0.5f, 0.5f));
+            var compass = Trinket("Trinket_Compass", null,
+                ItemPrefab("Item_Trinket_Compass", "Compass", null, new Vector3(0.05f, 0.02f, 0.05f), new Color(0.8f, 0.7f, 0.2f)), default);
+            var whistle = Trinket("Trinket_Whistle", "Whistle", null, new Color32(60, 120, 220, 255));
             database.trinketAssets = new List<Trinket> { carabiner, chalk, compass, whistle };
             CL_AssetManager.baseDatabase = database;
             Resources.Register("WK_AssetDatabase", database);
@@ -259,6 +242,17 @@ namespace Host
             paper.mainTexture = Plain("poster-64x64-staycalm", 64, new Color32(200, 40, 40, 255));
             model.AddComponent<MeshRenderer>().sharedMaterial = paper;
             return level;
+        }
+
+        /// <summary>A trinket asset granting an item, or with only a plain icon of that colour.</summary>
+        static Trinket Trinket(string name, string title, Item_Object granted, Color32 icon)
+        {
+            var trinket = ScriptableObject.CreateInstance<Trinket>();
+            trinket.name = name;
+            trinket.title = title;
+            if (granted) trinket.itemsToGrant = new List<Item_Object> { granted };
+            else trinket.icon = Sprite.Create(Plain(name + "_Icon", 64, icon), new Rect(0, 0, 64, 64), new Vector2(0.5f, 0.5f));
+            return trinket;
         }
 
         /// <summary>A prop object named like its mesh, standing on the hall floor at local x.</summary>
