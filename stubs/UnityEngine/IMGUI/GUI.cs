@@ -210,39 +210,32 @@ namespace UnityEngine
             }
         }
 
+        // A mouse press that starts inside a control belongs to it until the release: returns the
+        // mouse event the control took (and used), or Ignore when the event is not its own.
+        static EventType Take(int id, Rect position)
+        {
+            Event e = Event.current;
+            EventType type = e.type;
+            bool own = type == EventType.MouseDown ? Hit(position)
+                : (type == EventType.MouseDrag || type == EventType.MouseUp) && hotControl == id;
+            if (!own)
+            {
+                return EventType.Ignore;
+            }
+            hotControl = type == EventType.MouseUp ? 0 : id;
+            e.Use();
+            return type;
+        }
+
         // True on the MouseUp inside the rect that the MouseDown also hit.
         public static bool Button(Rect position, GUIContent content, GUIStyle style)
         {
             int id = ControlId();
-            Event e = Event.current;
-            switch (e.type)
+            if (Event.current.type == EventType.Repaint)
             {
-                case EventType.MouseDown:
-                    if (Hit(position))
-                    {
-                        hotControl = id;
-                        e.Use();
-                    }
-                    break;
-                case EventType.MouseDrag:
-                    if (hotControl == id)
-                    {
-                        e.Use();
-                    }
-                    break;
-                case EventType.MouseUp:
-                    if (hotControl == id)
-                    {
-                        hotControl = 0;
-                        e.Use();
-                        return Hit(position);
-                    }
-                    break;
-                case EventType.Repaint:
-                    Record("button", position, content == null ? "" : content.text, null, null);
-                    break;
+                Record("button", position, content == null ? "" : content.text, null, null);
             }
-            return false;
+            return Take(id, position) == EventType.MouseUp && Hit(position);
         }
 
         public static string TextField(Rect position, string text, GUIStyle style)
@@ -256,31 +249,14 @@ namespace UnityEngine
         {
             int id = ControlId();
             names.TryGetValue(id, out string name);
+            if (Take(id, position) == EventType.MouseDown)
+            {
+                focusId = id;
+                focusName = name;
+            }
             Event e = Event.current;
             switch (e.type)
             {
-                case EventType.MouseDown:
-                    if (Hit(position))
-                    {
-                        hotControl = id;
-                        focusId = id;
-                        focusName = name;
-                        e.Use();
-                    }
-                    break;
-                case EventType.MouseDrag:
-                    if (hotControl == id)
-                    {
-                        e.Use();
-                    }
-                    break;
-                case EventType.MouseUp:
-                    if (hotControl == id)
-                    {
-                        hotControl = 0;
-                        e.Use();
-                    }
-                    break;
                 case EventType.KeyDown:
                     if (!Focused(id))
                     {
@@ -313,34 +289,8 @@ namespace UnityEngine
         // Pressing or dragging sets the value from the mouse's place along the track.
         public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue)
         {
-            int id = ControlId();
-            Event e = Event.current;
-            switch (e.type)
-            {
-                case EventType.MouseDown:
-                    if (Hit(position))
-                    {
-                        hotControl = id;
-                        value = SliderValue(position, leftValue, rightValue);
-                        e.Use();
-                    }
-                    break;
-                case EventType.MouseDrag:
-                    if (hotControl == id)
-                    {
-                        value = SliderValue(position, leftValue, rightValue);
-                        e.Use();
-                    }
-                    break;
-                case EventType.MouseUp:
-                    if (hotControl == id)
-                    {
-                        hotControl = 0;
-                        e.Use();
-                    }
-                    break;
-            }
-            return value;
+            EventType taken = Take(ControlId(), position);
+            return taken == EventType.MouseDown || taken == EventType.MouseDrag ? SliderValue(position, leftValue, rightValue) : value;
         }
 
         static float SliderValue(Rect position, float leftValue, float rightValue)
