@@ -1,4 +1,5 @@
 // Host side of the Input System stand-in: the host sets keys, mouse buttons, wheel and pointer here each frame.
+using System.Collections.Generic;
 using UnityEngine.InputSystem.Controls;
 
 namespace UnityEngine.InputSystem
@@ -45,18 +46,27 @@ namespace UnityEngine.InputSystem
             Mouse.current.position.value = p;
         }
 
-        // End of a frame: presses stop counting as new, the wheel stops.
-        public static void EndFrame()
+        // Every key and mouse button the host drives.
+        static IEnumerable<ButtonControl> Buttons()
         {
             foreach (KeyControl k in Keyboard.current.allKeys)
             {
-                k.EndFrame();
+                yield return k;
             }
-            Keyboard.current.shiftKey.EndFrame();
-            Keyboard.current.altKey.EndFrame();
+            yield return Keyboard.current.shiftKey;
+            yield return Keyboard.current.altKey;
             for (int b = 0; b < 5; b++)
             {
-                Button(b).EndFrame();
+                yield return Button(b);
+            }
+        }
+
+        // End of a frame: presses stop counting as new, the wheel stops.
+        public static void EndFrame()
+        {
+            foreach (ButtonControl c in Buttons())
+            {
+                c.EndFrame();
             }
             Mouse.current.scroll.value = new Vector2(0f, 0f);
         }
@@ -64,15 +74,9 @@ namespace UnityEngine.InputSystem
         // Everything released and still (fresh worlds).
         public static void Reset()
         {
-            foreach (KeyControl k in Keyboard.current.allKeys)
+            foreach (ButtonControl c in Buttons())
             {
-                k.Clear();
-            }
-            Keyboard.current.shiftKey.Clear();
-            Keyboard.current.altKey.Clear();
-            for (int b = 0; b < 5; b++)
-            {
-                Button(b).Clear();
+                c.Clear();
             }
             Mouse.current.scroll.value = new Vector2(0f, 0f);
             Mouse.current.position.value = new Vector2(0f, 0f);
