@@ -467,7 +467,7 @@ namespace Safehouse {
                     if (string.IsNullOrEmpty(key)) continue;
                     // A malformed file is not a reason to retry every second or crash rendering.
                     try { views.Add(zone.GetInstanceID(), new RoomView(zone, key, store.Load(key), catalog)); }
-                    catch (Exception e) { ReportIO(e); scanAt = Time.unscaledTime + 4f; return; }
+                    catch (Exception e) { ReportIO(e); scanAt = Time.unscaledTime + 4f; continue; }
                 }
             }
         }

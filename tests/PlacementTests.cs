@@ -176,6 +176,8 @@ namespace Safehouse.Tests
             Assert.Contains("no decorations", shown);
             Assert.Contains("| Layout unavailable or not saved. See LogOutput.log.\n", shown);
             Assert.Equal("{ not json", File.ReadAllText(file));
+            // The rooms listed after it still get theirs.
+            Assert.Contains("| Safe Zone Beta   /   0 placed\n", broken.Run("goto 0 0 57", "press B", "screen"));
         }
     }
 }
