@@ -5,6 +5,7 @@ using System.IO;
 using Safehouse;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
 
 namespace Host
 {
@@ -54,6 +55,8 @@ namespace Host
                 case "button": Button(args[0]); break;
                 case "screen": output.Write(GUIHost.Print()); break;
                 case "objects": Objects(); break;
+                // The game's "quit to the main menu".
+                case "menu": SceneManager.LoadScene(World.Menu); Frame(); break;
                 default: output.WriteLine("unknown command: " + verb); break;
             }
             return true;

@@ -17,6 +17,7 @@ namespace Host
     public static class World
     {
         public const string Scene = "Game-Main";
+        public const string Menu = "Main-Menu";
         static readonly Vector3 BetaOrigin = new Vector3(0, 0, 60);
         static readonly Vector3 HallOrigin = new Vector3(40, 0, 0);
 
@@ -38,6 +39,7 @@ namespace Host
             Screen.width = 1920; Screen.height = 1080;
             Application.isFocused = true;
             Application.KnownScenes.Add(Scene);
+            Application.KnownScenes.Add(Menu);
             CL_GameManager.showCursor = false;
             // In play the game keeps the cursor locked and hidden; the console starts closed, the mouse still.
             Cursor.lockState = CursorLockMode.Locked; Cursor.visible = false;
@@ -61,20 +63,27 @@ namespace Host
             return manager.AddComponent<Studio>();
         }
 
-        /// <summary>Loop.BuildScene: the game's part of loading Game-Main.</summary>
+        /// <summary>Loop.BuildScene: the game's part of loading Game-Main or the main menu.</summary>
         static void Build(string scene)
         {
-            if (scene != Scene) return;
+            if (scene != Scene && scene != Menu) return;
             new GameObject("EventSystem").AddComponent<EventSystem>();
+            var served = new GameObject("CL_AssetManager").AddComponent<CL_AssetManager>();
+            served.levelAssets.AddRange(new[] { alpha, beta, gamma, nullLevel });
+            served.gamemodeAssets.AddRange(new[] { standard, tester });
+            if (scene == Menu)
+            {
+                // The main menu has no player and no rooms; its game manager still initialises the globals.
+                new GameObject("MenuManager").AddComponent<MenuManager>();
+                new GameObject("CL_GameManager").AddComponent<CL_GameManager>();
+                return;
+            }
             // The game's managers set their singletons in Awake.
             new GameObject("FXManager").AddComponent<FXManager>();
             var floor = new GameObject("DEN_DeathFloor");
             floor.transform.position = new Vector3(0, -50, 0);
             floor.AddComponent<DEN_DeathFloor>();
             new GameObject("CL_SaveManager").AddComponent<CL_SaveManager>();
-            var served = new GameObject("CL_AssetManager").AddComponent<CL_AssetManager>();
-            served.levelAssets.AddRange(new[] { alpha, beta, gamma, nullLevel });
-            served.gamemodeAssets.AddRange(new[] { standard, tester });
 
             // A workshop gamemode loads its playlist's first level alone; otherwise the default world.
             var levels = new List<WorldLoader.LevelInfo>();

@@ -136,6 +136,36 @@ namespace Safehouse.Tests
         }
 
         [Fact]
+        public void TheMainMenuVisitsAWorkshopAndQuittingToItEndsTheWorkshop()
+        {
+            // From the menu: no run to save, Beta's workshop opens on its catalog.
+            var game = new Game();
+            var standard = CL_GameManager.gamemode;
+            game.Run("wait 2", "menu", "press B");
+            Assert.Contains("Workshop safe zones;Safe Zone Alpha;Visit workshop;Safe Zone Beta;Visit workshop;Safe Zone Gamma;Visit workshop;", Texts(game.Run("screen")));
+            ClickRow(game, "Safe Zone Beta");
+            game.Run("wait 2");
+            Assert.False(Directory.Exists(Path.Combine(game.config, "Saves")));
+            Assert.Equal(M_Gamemode.GameType.CALM, CL_GameManager.gamemode.modeType);
+            Assert.Equal("Safe_Zone_Beta", CurrentLevel.name);
+            Assert.Contains("| Safe Zone Beta   /   0 placed\n", game.Run("screen"));
+            game.Run("click Milk carton", "aim 0 0 -1", "press MouseLeft");
+            var stored = new LayoutStore(Path.Combine(game.config, "SafehouseStudio", "local")).Load("safe_zone_beta");
+            Assert.Equal("milk", Assert.Single(stored.pieces).item);
+
+            // Quitting a run's workshop to the menu gives the run's mode back and drops the run.
+            game = new Game();
+            standard = CL_GameManager.gamemode;
+            VisitGamma(game);
+            // Closing the open catalog on the way out drains the next frame.
+            game.Run("wait 2", "menu", "wait 1", "press B");
+            Assert.Same(standard, CL_GameManager.gamemode);
+            var zones = Texts(game.Run("screen"));
+            Assert.Contains("Workshop safe zones;Safe Zone Alpha;Visit workshop;", zones);
+            Assert.DoesNotContain("Current run", zones);
+        }
+
+        [Fact]
         public void AnArrivalWithoutLandingIsAbandonedAndTheRunResumed()
         {
             // No floor in Gamma: four failed landings.
@@ -148,6 +178,14 @@ namespace Safehouse.Tests
             Assert.Contains("No safe workshop arrival | safe_zone_gamma", game.Log);
             Assert.Same(standard, CL_GameManager.gamemode);
             Near(new Vector3(2, 0, 1), Player.transform.position);
+
+            // A visit from the main menu returns to the menu instead.
+            game.Run("menu", "press B");
+            ClickRow(game, "Safe Zone Gamma");
+            game.Run("wait 3");
+            Assert.Equal(3, game.Log.Split("No safe workshop arrival | safe_zone_gamma").Length);
+            Assert.Equal(Host.World.Menu, SceneManager.GetActiveScene().name);
+            Assert.Same(standard, CL_GameManager.gamemode);
 
             // No landing probed at all, as the workshop scene keeps loading: abandoned after 40 s.
             game = new Game();
