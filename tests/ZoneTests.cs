@@ -140,7 +140,6 @@ namespace Safehouse.Tests
         {
             // From the menu: no run to save, Beta's workshop opens on its catalog.
             var game = new Game();
-            var standard = CL_GameManager.gamemode;
             game.Run("wait 2", "menu", "press B");
             Assert.Contains("Workshop safe zones;Safe Zone Alpha;Visit workshop;Safe Zone Beta;Visit workshop;Safe Zone Gamma;Visit workshop;", Texts(game.Run("screen")));
             ClickRow(game, "Safe Zone Beta");
@@ -155,7 +154,7 @@ namespace Safehouse.Tests
 
             // Quitting a run's workshop to the menu gives the run's mode back and drops the run.
             game = new Game();
-            standard = CL_GameManager.gamemode;
+            var standard = CL_GameManager.gamemode;
             VisitGamma(game);
             // Closing the open catalog on the way out drains the next frame.
             game.Run("wait 2", "menu", "wait 1", "press B");
