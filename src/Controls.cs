@@ -65,8 +65,8 @@ internal sealed class Controls {
     Key k;
     Keyboard kb = Keyboard.current;
     // Enum.TryParse also accepts numeric strings, so IsDefined rejects numbers that name no Key,
-    // and the Count check keeps kb[k] from indexing past the keyboard's key list.
-    if (kb == null || !Enum.TryParse<Key>(code, out k) || k <= 0 || (int)k >= kb.allKeys.Count || !Enum.IsDefined(typeof(Key), k)) return null;
+    // and the Count check keeps kb[k], which reads key k - 1 of the list, from indexing past it.
+    if (kb == null || !Enum.TryParse<Key>(code, out k) || k <= 0 || (int)k > kb.allKeys.Count || !Enum.IsDefined(typeof(Key), k)) return null;
     return kb[k];
   }
 

@@ -258,7 +258,8 @@ namespace Safehouse
         }
         internal static void Apply(GameObject go, Decor d, PosterCrop crop)
         {
-            PosterFrame frame = go.GetComponent<PosterFrame>() ?? go.AddComponent<PosterFrame>();
+            PosterFrame frame = go.GetComponent<PosterFrame>();
+            if (!frame) frame = go.AddComponent<PosterFrame>();
             Transform model = go.transform.Find("Model");
             if (!model) return;
             // Nudged once per component, so repeated calls do not move the model further.

@@ -72,6 +72,21 @@ namespace Safehouse.Tests
             Assert.Equal(2, Pieces(game).Count);
             Assert.Equal(-MathF.Sqrt(0.5f), (float)arrow["qy"], 4);            // forward -X, out of the x = 5 wall
             Assert.Equal(5f, (float)arrow["x"], 2);
+
+            // Strict placement finds a pass-through desk's top under a tabletop piece and under a
+            // winter piece, whose probes start 18 mm and 9 cm above it.
+            game.Run("press B", "click Furniture", "click Station desk", "press G", "aim 2 0 2", "press MouseLeft", "press MouseRight", "aim 2 0.75 2");
+            var views = (System.Collections.IDictionary)typeof(Studio).GetField("views",
+                System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(game.studio);
+            var view = views.Values.Cast<RoomView>().Single(v => v.key == "safe_zone_alpha");
+            foreach (var item in new[] { "milk", "candles" })
+            {
+                var def = view.catalog.Get(item);
+                Assert.True(Placement.Aim(view, ENT_Player.playerObject.cam, null, out var top, def));
+                var ghost = new UnityEngine.GameObject("ghost").transform;
+                ghost.SetPositionAndRotation(top.point + top.normal * 0.012f, Placement.Rotation(def.mount, top.normal, 0));
+                Assert.True(Placement.Allowed(view, top, def, ghost, null), item);
+            }
         }
 
         [Fact]
