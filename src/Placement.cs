@@ -260,14 +260,15 @@ namespace Safehouse
             // The probe starts 18 mm (tabletop) or 9 cm above the plane. The ray reaches 36 mm or
             // 23 cm, ending 18 mm or 14 cm below the plane.
             Vector3 start = foot + normal * (tabletop ? 0.018f : 0.09f);
+            float reach = tabletop ? 0.036f : 0.23f;
             if (hit.furniture)
             {
                 // Furniture is probed through the catalog's surface trace, not physics. Its normal
                 // must be within about 49 degrees of the aimed normal (dot above 0.65).
                 return view.catalog.surfaces.Trace(hit.furnishing, hit.furniture.transform, new Ray(start, -normal),
-                    tabletop ? 0.036f : 0.23f, out _, out Vector3 surface) && Vector3.Dot(surface, normal) > 0.65f;
+                    reach, out _, out Vector3 surface) && Vector3.Dot(surface, normal) > 0.65f;
             }
-            return Physics.Raycast(start, -normal, out RaycastHit below, tabletop ? 0.036f : 0.23f,
+            return Physics.Raycast(start, -normal, out RaycastHit below, reach,
                     Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore)
                 && Vector3.Dot(below.normal, normal) > 0.65f && CanSupport(below.collider, view.room, tabletop);
         }
