@@ -244,7 +244,7 @@ namespace Safehouse {
             // Pages hold 8 cards, 4×2. 17 matches give 3 pages; no matches still give one page so
             // the clamp lands on 0.
             foreach (var item in catalog.items) if (Catalog.Visible(item, ActiveShelf, query)) ++matches;
-            int totalPages = Math.Max(1, (matches + 8 - 1) / 8);
+            int totalPages = Math.Max(1, (matches + Catalog.PageSize - 1) / Catalog.PageSize);
             // The clamp covers a match count that shrank since the last frame.
             catalogPage = Math.Max(0, Math.Min(catalogPage, totalPages - 1));
             if (!string.IsNullOrWhiteSpace(query)) Text(R(24, 159, 810, 32), T("Найдено во всех разделах · ", "Across all categories · ") + matches, body, mint);
@@ -262,9 +262,9 @@ namespace Safehouse {
             foreach (var item in catalog.items) {
                 if (!Catalog.Visible(item, ActiveShelf, query)) continue;
                 int slot = index++;
-                if (slot / 8 != catalogPage) continue;
+                if (slot / Catalog.PageSize != catalogPage) continue;
                 // Slot 13 falls on page 1, column 1, row 1.
-                int column = slot % 4, row = slot % 8 / 4;
+                int column = slot % 4, row = slot % Catalog.PageSize / 4;
                 var card = R(24 + column * 207, 199 + row * 139, 199, 132);
                 // Poster cards work outside a room because the poster dialog can save a crop
                 // without placing.
@@ -275,7 +275,7 @@ namespace Safehouse {
                 if (item.icon) GUI.DrawTexture(image, item.icon, ScaleMode.ScaleToFit, false);
                 else Text(image, item.previewFailed ? T("Ожидает повтора", "Retry pending") : T("Рендер…", "Rendering…"), center, muted);
                 Text(R(card.x + 12, card.y + 80, card.width - 24, 25), item.posterPreset >= 0 ? T("Свой плакат", "Custom poster") : item.Name(Russian), body, ink);
-                Text(R(card.x + 12, card.y + 105, card.width - 24, 21), item.posterPreset >= 0 ? FormatLabel(item.posterPreset) + " · " + T("Выбрать файл", "Select image") : item.Foliage ? T("Горшок · пол", "Pot · floor") : item.pot ? T("Для посадки растений", "For planting") : item.mount != Mount.Floor || item.group == 0 || item.group == Shelf.Furniture ? SurfaceName(item.mount) : T("Стол · полка · пол", "Table · shelf · floor"), small, muted);
+                Text(R(card.x + 12, card.y + 105, card.width - 24, 21), item.posterPreset >= 0 ? FormatLabel(item.posterPreset) + " · " + T("Выбрать файл", "Select image") : item.Foliage ? T("Горшок · пол", "Pot · floor") : item.pot ? T("Для посадки растений", "For planting") : item.mount != Mount.Floor || item.group == FurnishingGroup.None || item.group == Shelf.Furniture ? SurfaceName(item.mount) : T("Стол · полка · пол", "Table · shelf · floor"), small, muted);
                 // Return at once, since the choice may open the poster dialog or close the panel.
                 if ((onShelf || item.posterPreset >= 0 || PosterFrame.IsCustom(item)) && GUI.Button(card, GUIContent.none, button)) { ChooseDecoration(item, null); return; }
             }
@@ -550,7 +550,7 @@ namespace Safehouse {
             if (controls.Down(Act.Delete)) { DeleteDecoration(editing, cam); return; }
             if (controls.Down(Act.FreePlacement)) TogglePlacement();
             if (picking) {
-                hover = Placement.Pick(editing, catalog, cam, 9f, false);
+                hover = Placement.Pick(editing, catalog, cam);
                 if (hover != null && controls.Down(Act.Confirm)) { var held = hover; StartTool(catalog.Get(held.item), held); }
                 return;
             }
@@ -575,7 +575,7 @@ namespace Safehouse {
             // Gap from the surface: 12 mm for posters and group 0, 32 mm for the wall garland,
             // otherwise 1.5 mm. Inset subtracts, so a poster at inset 0.1 sits 8.8 cm into the
             // surface.
-            float offset = PosterFrame.IsPoster(chosen) ? 0.012f : chosen.id == "wall_garland" ? 0.032f : (chosen.group == 0 ? 0.012f : 0.0015f);
+            float offset = PosterFrame.IsPoster(chosen) ? 0.012f : chosen.id == "wall_garland" ? 0.032f : (chosen.group == FurnishingGroup.None ? 0.012f : 0.0015f);
             var placed = aimed ? target.point + normal * (offset - inset)
                 : cam.transform.position + cam.transform.forward * 2f;
             t.SetPositionAndRotation(placed, Placement.Rotation(chosen.mount, support, twist) * tilt);
@@ -675,7 +675,7 @@ namespace Safehouse {
             if (picking && editing != null) {
                 // In pick mode this toggles the aimed piece's collision instead of the placement
                 // mode.
-                var target = Placement.Pick(editing, catalog, Player.cam, 9f, false);
+                var target = Placement.Pick(editing, catalog, Player.cam);
                 if (target != null) Commit(editing, target, target.WithCollision(!target.solid));
                 return;
             }
@@ -683,7 +683,7 @@ namespace Safehouse {
         }
         void DeleteDecoration(RoomView view, Camera cam) {
             // While holding a piece, Delete removes that piece.
-            var target = moving ?? Placement.Pick(view, catalog, cam, 9f, false);
+            var target = moving ?? Placement.Pick(view, catalog, cam);
             if (target == null) { Say("Наведи прицел на размещённый предмет", "Aim at a placed decoration"); return; }
             if (Remove(view, target) && moving != null) StartTool(null, null);
         }

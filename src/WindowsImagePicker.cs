@@ -11,7 +11,7 @@ namespace Safehouse
     internal static class WindowsImagePicker
     {
         /// <summary>
-        /// Vtable slot indices. The calls below use the same numbers as literals.
+        /// Vtable slot indices of the file dialog; Release is the same slot on every COM object.
         /// </summary>
         private enum Method : int { Release = 2, Show = 3, SetFileTypes = 4, SetOptions = 9,
             GetOptions = 10, SetTitle = 17, GetResult = 20 }
@@ -59,28 +59,28 @@ namespace Safehouse
                 Marshal.ThrowExceptionForHR(CoCreateInstance(ref clsid, IntPtr.Zero, 1, ref iid, out dialog));
                 var filter = new Filter { name = filterName, pattern = "*.png;*.jpg;*.jpeg" };
                 // One filter entry, with patterns separated by semicolons.
-                Marshal.ThrowExceptionForHR(Slot<SetFilters>(dialog, 4)(dialog, 1, ref filter));
+                Marshal.ThrowExceptionForHR(Slot<SetFilters>(dialog, (int)Method.SetFileTypes)(dialog, 1, ref filter));
                 // The existing options are read and extended, so the dialog's defaults are kept.
-                Marshal.ThrowExceptionForHR(Slot<GetFlags>(dialog, 10)(dialog, out uint flags));
-                Marshal.ThrowExceptionForHR(Slot<SetFlags>(dialog, 9)(dialog,
+                Marshal.ThrowExceptionForHR(Slot<GetFlags>(dialog, (int)Method.GetOptions)(dialog, out uint flags));
+                Marshal.ThrowExceptionForHR(Slot<SetFlags>(dialog, (int)Method.SetOptions)(dialog,
                     flags | FileSystem | FileMustExist | PathMustExist | NoDirectoryChange | PreviewPane));
-                Marshal.ThrowExceptionForHR(Slot<SetTitle>(dialog, 17)(dialog, title));
+                Marshal.ThrowExceptionForHR(Slot<SetTitle>(dialog, (int)Method.SetTitle)(dialog, title));
                 // Blocks this thread until the dialog closes. Cancelling returns null instead of
                 // throwing.
-                int ended = Slot<Show>(dialog, 3)(dialog, owner);
+                int ended = Slot<Show>(dialog, (int)Method.Show)(dialog, owner);
                 if (ended == Cancelled) return null;
                 Marshal.ThrowExceptionForHR(ended);
-                Marshal.ThrowExceptionForHR(Slot<GetItem>(dialog, 20)(dialog, out item));
+                Marshal.ThrowExceptionForHR(Slot<GetItem>(dialog, (int)Method.GetResult)(dialog, out item));
                 // The returned string is COM-allocated and freed in the finally block.
-                Marshal.ThrowExceptionForHR(Slot<GetName>(item, 5)(item, FileSystemPath, out text));
+                Marshal.ThrowExceptionForHR(Slot<GetName>(item, ShellItemGetDisplayName)(item, FileSystemPath, out text));
                 return Marshal.PtrToStringUni(text);
             }
             finally
             {
                 if (text != IntPtr.Zero) Marshal.FreeCoTaskMem(text);
                 // The item is released before the dialog that produced it.
-                if (item != IntPtr.Zero) Slot<Release>(item, 2)(item);
-                if (dialog != IntPtr.Zero) Slot<Release>(dialog, 2)(dialog);
+                if (item != IntPtr.Zero) Slot<Release>(item, (int)Method.Release)(item);
+                if (dialog != IntPtr.Zero) Slot<Release>(dialog, (int)Method.Release)(dialog);
                 CoUninitialize();
             }
         }
