@@ -10,7 +10,7 @@ namespace Safehouse
     {
         private readonly GameObject assets;
         private readonly Dictionary<Material, Material> cleanMaterials = new Dictionary<Material, Material>();
-        private readonly List<Mesh> bakedWeaponMeshes = new List<Mesh>();
+        private readonly List<Mesh> ownedMeshes = new List<Mesh>();
         private readonly List<UnityEngine.Object> displayAssets = new List<UnityEngine.Object>();
         private Material invisible;
         private const string WorldPaperShader = "Dark Machine/SHDR_Base";
@@ -178,42 +178,42 @@ namespace Safehouse
                     wanted[t.name] = t;
                 }
             }
-            var pinableMeshes = new List<MeshRenderer>();
-            MeshRenderer tapeDonor = null;
+            var candleRenderers = new List<MeshRenderer>();
+            MeshRenderer candleSetDonor = null;
             foreach (var mf in meshObjects)
             {
                 var sharedMesh = mf.sharedMesh;
                 // The multi-candle mesh is only a material source for the loose candle fallback,
                 // and only when the single candle mesh is wanted.
-                if (sharedMesh && sharedMesh.name == "Rho_Candles" && !tapeDonor &&
+                if (sharedMesh && sharedMesh.name == "Rho_Candles" && !candleSetDonor &&
                     donors.ContainsKey("Rho_Candle_Beige_03"))
-                    tapeDonor = mf.GetComponent<MeshRenderer>();
+                    candleSetDonor = mf.GetComponent<MeshRenderer>();
                 if (sharedMesh && donors.ContainsKey("Rho_Candle_Beige_03") && IsSingleCandleMesh(sharedMesh.name) &&
                     !EditorObject(mf.transform))
                 {
                     var renderer = mf.GetComponent<MeshRenderer>();
                     if (renderer && renderer.enabled && !renderer.isPartOfStaticBatch && renderer.sharedMaterial)
-                        pinableMeshes.Add(renderer);
+                        candleRenderers.Add(renderer);
                 }
                 if (!sharedMesh || !donors.TryGetValue(sharedMesh.name, out var live) || EditorObject(mf.transform))
                     continue;
-                var renderer2 = mf.GetComponent<MeshRenderer>();
-                if (!renderer2 || !renderer2.sharedMaterial || renderer2.isPartOfStaticBatch)
+                var candidate = mf.GetComponent<MeshRenderer>();
+                if (!candidate || !candidate.sharedMaterial || candidate.isPartOfStaticBatch)
                     continue;
                 // Donor rule per mesh name: an enabled renderer replaces a disabled first pick
                 // outright. Otherwise, as with wanted roots, a renderer outside any loaded scene
                 // replaces one inside a scene, and nothing else replaces the first pick.
                 if (live)
                 {
-                    if (live.enabled || !renderer2.enabled)
+                    if (live.enabled || !candidate.enabled)
                     {
                         if (!live.gameObject.scene.IsValid())
                             continue;
-                        if (renderer2.gameObject.scene.IsValid())
+                        if (candidate.gameObject.scene.IsValid())
                             continue;
                     }
                 }
-                donors[sharedMesh.name] = renderer2;
+                donors[sharedMesh.name] = candidate;
             }
             var captured = false;
             foreach (var d in items)
@@ -260,29 +260,29 @@ namespace Safehouse
                     {
                         // The exact single candle mesh is tried first, then its .005 copy, then
                         // the rest. The first one within the candle size limit wins.
-                        pinableMeshes.Sort((a, b) => CandlePriority(a.GetComponent<MeshFilter>().sharedMesh.name).CompareTo(CandlePriority(b.GetComponent<MeshFilter>().sharedMesh.name)));
-                        foreach (var donor in pinableMeshes)
+                        candleRenderers.Sort((a, b) => CandlePriority(a.GetComponent<MeshFilter>().sharedMesh.name).CompareTo(CandlePriority(b.GetComponent<MeshFilter>().sharedMesh.name)));
+                        foreach (var donor in candleRenderers)
                         {
                             if (Capture(d, donor.transform, new Renderer[] { donor }, Orientation(donor.transform), donor.transform.lossyScale, false))
                                 break;
                         }
-                        if (!d.template && tapeDonor)
-                            CaptureLooseCandle(d, tapeDonor);
+                        if (!d.template && candleSetDonor)
+                            CaptureLooseCandle(d, candleSetDonor);
                     }
                     else
                     {
                         if (d.trinketSource)
                             CaptureItem(d, d.trinketSource);
-                        if (!d.template && d.sceneObject != null && wanted.TryGetValue(d.sceneObject, out var root0) && root0)
-                            CaptureRoot(d, root0, false);
+                        if (!d.template && d.sceneObject != null && wanted.TryGetValue(d.sceneObject, out var objectRoot) && objectRoot)
+                            CaptureRoot(d, objectRoot, false);
                         if (!d.template && d.prefab != null && itemPrefabs.TryGetValue(d.prefab, out var item))
                             CaptureItem(d, item);
                         if (!d.template && d.prefab != null && wanted.TryGetValue(d.prefab, out var root) && root)
                             CaptureRoot(d, root, true);
                         if (!d.template && d.sceneMesh != null && wanted.TryGetValue(d.sceneMesh, out var sceneRoot) && sceneRoot)
                             CaptureRoot(d, sceneRoot, false);
-                        if (!d.template && d.sceneMesh != null && donors.TryGetValue(d.sceneMesh, out var donor2) && donor2)
-                            Capture(d, donor2.transform, new Renderer[] { donor2 }, Orientation(donor2.transform), donor2.transform.lossyScale, true);
+                        if (!d.template && d.sceneMesh != null && donors.TryGetValue(d.sceneMesh, out var meshDonor) && meshDonor)
+                            Capture(d, meshDonor.transform, new Renderer[] { meshDonor }, Orientation(meshDonor.transform), meshDonor.transform.lossyScale, true);
                     }
 
                     // Every other manufactured item that still has its level instances.
@@ -397,11 +397,11 @@ namespace Safehouse
             // yet.
             if (!body || body.isPartOfStaticBatch || !body.sharedMaterial)
                 return;
-            var show = catalog.TrinketMesh(mesh.name, extra);
-            if (show == null || show.Placeable)
+            var trinket = catalog.TrinketMesh(mesh.name, extra);
+            if (trinket == null || trinket.Placeable)
                 return;
-            if (!parts.TryGetValue(show, out var rendererParts))
-                parts[show] = rendererParts = new List<Renderer>();
+            if (!parts.TryGetValue(trinket, out var rendererParts))
+                parts[trinket] = rendererParts = new List<Renderer>();
             rendererParts.Add(body);
         }
 
@@ -483,11 +483,11 @@ namespace Safehouse
         private void CaptureItem(Decor d, Item_Object item)
         {
             CaptureRoot(d, item.transform, true);
-            var withSlot = item.itemData?.itemAsset;
-            if (!d.template && withSlot && withSlot != item &&
-                Catalog.PickableAsset(Catalog.ItemKey(withSlot.itemData?.prefabName, withSlot.name)))
+            var itemAsset = item.itemData?.itemAsset;
+            if (!d.template && itemAsset && itemAsset != item &&
+                Catalog.PickableAsset(Catalog.ItemKey(itemAsset.itemData?.prefabName, itemAsset.name)))
             {
-                CaptureRoot(d, withSlot.transform, true);
+                CaptureRoot(d, itemAsset.transform, true);
             }
             if (d.template || !d.OnShelf(Shelf.Trinkets))
                 return;
@@ -643,10 +643,10 @@ namespace Safehouse
                     }
                     else if (renderer is MeshRenderer)
                     {
-                        var source_mesh = renderer.GetComponent<MeshFilter>();
-                        if (!source_mesh || !source_mesh.sharedMesh)
+                        var sourceFilter = renderer.GetComponent<MeshFilter>();
+                        if (!sourceFilter || !sourceFilter.sharedMesh)
                             continue;
-                        mesh = source_mesh.sharedMesh;
+                        mesh = sourceFilter.sharedMesh;
                         if (IsPoster(d))
                         {
                             var paper = PrintedMesh(mesh);
@@ -694,9 +694,9 @@ namespace Safehouse
                 // Flat items are laid down by turning their thinnest axis to point up.
                 if (d.flat)
                 {
-                    var paper = volume.size;
-                    var thin = paper.x < paper.y && paper.x < paper.z ? Vector3.right :
-                               paper.z < paper.y ? Vector3.forward : Vector3.up;
+                    var size = volume.size;
+                    var thin = size.x < size.y && size.x < size.z ? Vector3.right :
+                               size.z < size.y ? Vector3.forward : Vector3.up;
                     model.localRotation = Quaternion.FromToRotation(thin, Vector3.up) * model.localRotation;
                     volume = Measure(captured, parts);
                 }
@@ -734,7 +734,7 @@ namespace Safehouse
                     DyeGift(captured, d.giftPalette);
                 d.visualSource = source.name;
                 d.template = captured.gameObject;
-                bakedWeaponMeshes.AddRange(bakedMeshes);
+                ownedMeshes.AddRange(bakedMeshes);
                 keep = true;
                 return true;
             }
@@ -764,15 +764,15 @@ namespace Safehouse
         /// </summary>
         private Material[] Materials(Material[] input, int submeshes)
         {
-            var scene = input.Length;
-            while (scene > 0 && Overlay(input[scene - 1]))
-                scene--;
-            if (scene == 0)
+            var kept = input.Length;
+            while (kept > 0 && Overlay(input[kept - 1]))
+                kept--;
+            if (kept == 0)
                 return null;
-            // For example, three materials with an outline last and three submeshes gives scene 2
+            // For example, three materials with an outline last and three submeshes gives kept 2
             // and count 3, and the third slot turns transparent. Two materials with an outline
             // last and one submesh gives count 1.
-            var count = Math.Max(scene, Math.Min(input.Length, submeshes));
+            var count = Math.Max(kept, Math.Min(input.Length, submeshes));
             var materials = new Material[count];
             for (var i = 0; i < count; i++)
             {
@@ -866,7 +866,7 @@ namespace Safehouse
                 UnityEngine.Object.Destroy(invisible);
             foreach (var display in displayAssets)
                 UnityEngine.Object.Destroy(display);
-            foreach (var mesh in bakedWeaponMeshes)
+            foreach (var mesh in ownedMeshes)
                 UnityEngine.Object.Destroy(mesh);
         }
 
@@ -1112,7 +1112,7 @@ namespace Safehouse
             // gives 0.703 × 1.25.
             var h = 1.25f / Mathf.Max(1, aspect);
             var mesh = PrintQuad(h * aspect, h, new Rect(0, 0, 1, 1));
-            bakedWeaponMeshes.Add(mesh);
+            ownedMeshes.Add(mesh);
             model.AddComponent<MeshFilter>().sharedMesh = mesh;
             model.AddComponent<MeshRenderer>().sharedMaterial = Paper(tex, Vector2.one, Vector2.zero);
             d.bounds = mesh.bounds;
@@ -1231,17 +1231,17 @@ namespace Safehouse
             if (shader == null || !shader.isSupported)
                 shader = Shader.Find("Sprites/Default");
             var material = new Material(shader) { mainTexture = sprite.texture, color = Color.white };
-            var base_ = TurnedMesh("Display base", 8, new[] { 0, .047f, .047f, .031f, 0 },
+            var baseMesh = TurnedMesh("Display base", 8, new[] { 0, .047f, .047f, .031f, 0 },
                                    new[] { 0, 0, .006f, .014f, .014f });
             displayAssets.Add(mesh);
             displayAssets.Add(material);
-            displayAssets.Add(base_);
+            displayAssets.Add(baseMesh);
             var captured = Child(assets.transform, d.en + " display");
             try
             {
                 Geometry(captured, "Game artwork", mesh, material, Vector3.zero, Vector3.one);
                 // The round base is squashed to 65% depth.
-                Geometry(captured, "Base", base_, Solid(new Color32(75, 72, 66, 255), true), Vector3.zero,
+                Geometry(captured, "Base", baseMesh, Solid(new Color32(75, 72, 66, 255), true), Vector3.zero,
                          new Vector3(1, 1, .65f));
                 Capture(d, captured, captured.GetComponentsInChildren<MeshRenderer>(true),
                         Quaternion.identity, Vector3.one);
@@ -1381,7 +1381,7 @@ namespace Safehouse
         /// </summary>
         private static List<SeatPart> Components(Vector3[] positions, int[] triangles)
         {
-            var f = new VertexGroups { parents = new int[positions.Length] };
+            var forest = new VertexGroups { parents = new int[positions.Length] };
             var shared = new Dictionary<Vector3Int, int>();
             for (var i = 0; i < positions.Length; i++)
             {
@@ -1390,19 +1390,19 @@ namespace Safehouse
                 var key = Vector3Int.RoundToInt(positions[i] * 10000);
                 if (!shared.TryGetValue(key, out var parent))
                     shared[key] = parent = i;
-                f.parents[i] = parent;
+                forest.parents[i] = parent;
             }
             for (var t = 0; t < triangles.Length; t += 3)
             {
                 // Every triangle unites its three corners under the first corner's root.
-                var a = f.Root(triangles[t]);
-                f.parents[f.Root(triangles[t + 1])] = a;
-                f.parents[f.Root(triangles[t + 2])] = a;
+                var a = forest.Root(triangles[t]);
+                forest.parents[forest.Root(triangles[t + 1])] = a;
+                forest.parents[forest.Root(triangles[t + 2])] = a;
             }
             var parts = new Dictionary<int, SeatPart>();
             for (var t = 0; t < triangles.Length; t += 3)
             {
-                var p = f.Root(triangles[t]);
+                var p = forest.Root(triangles[t]);
                 if (!parts.TryGetValue(p, out var part))
                     parts[p] = part = new SeatPart { bounds = new Bounds(positions[triangles[t]], Vector3.zero) };
                 for (var i = 0; i < 3; i++)
@@ -1414,13 +1414,13 @@ namespace Safehouse
             // stay unset.
             if (groups.Count < 2)
                 return groups;
-            f.all = groups[0].bounds;
+            forest.all = groups[0].bounds;
             foreach (var p in groups)
-                f.all.Encapsulate(p.bounds);
-            f.length = Mathf.Max(f.all.size.x, f.all.size.z);
+                forest.all.Encapsulate(p.bounds);
+            forest.length = Mathf.Max(forest.all.size.x, forest.all.size.z);
             // Rails are judged against the overall size before merging, so a long low bar is never
             // merged into a seat.
-            groups.RemoveAll(f.IsRail);
+            groups.RemoveAll(forest.IsRail);
             for (var a = 0; a < groups.Count; a++)
             {
                 for (var c = a + 1; c < groups.Count; c++)
@@ -1442,7 +1442,7 @@ namespace Safehouse
                     break;
                 }
             }
-            groups.RemoveAll(f.IsScrap);
+            groups.RemoveAll(forest.IsScrap);
             groups.Sort((a, b) => Mathf.Max(a.bounds.size.x, a.bounds.size.z)
                 .CompareTo(Mathf.Max(b.bounds.size.x, b.bounds.size.z)));
             return groups;
@@ -1529,8 +1529,8 @@ namespace Safehouse
                     {
                         // The inverse transpose keeps normals perpendicular to the surface under
                         // non-uniform scale.
-                        var nmat = matrix.inverse.transpose;
-                        mesh.normals = selectedVertices.ConvertAll(i => nmat.MultiplyVector(normals[i]).normalized).ToArray();
+                        var normalMatrix = matrix.inverse.transpose;
+                        mesh.normals = selectedVertices.ConvertAll(i => normalMatrix.MultiplyVector(normals[i]).normalized).ToArray();
                     }
                     else
                         mesh.RecalculateNormals();
@@ -1541,7 +1541,7 @@ namespace Safehouse
                     renderer.sharedMaterials = filter.GetComponent<MeshRenderer>().sharedMaterials;
                     if (Capture(d, captured, new Renderer[] { renderer }, Quaternion.identity, Vector3.one, true))
                     {
-                        bakedWeaponMeshes.Add(mesh);
+                        ownedMeshes.Add(mesh);
                         // The mesh now belongs to the template, so the finally block must not
                         // destroy it. The temporary object always goes, because Capture made its
                         // own copy.
