@@ -680,9 +680,8 @@ namespace Safehouse
                 // The id is registered only once the print exists, so a failed import can be tried
                 // again.
                 byID.Add(id, value);
-                var extra = new List<Decor> { value };
                 // Append puts the new row at the end of items, after every row already present.
-                Append(extra);
+                Append(new List<Decor> { value });
                 return value;
             }
             finally { if (texture) UnityEngine.Object.Destroy(texture); }
@@ -939,10 +938,10 @@ namespace Safehouse
             // Rats and spiders get fixed names: the Russian name here, and the creature word as
             // the English text. Roaches keep the item label.
             var displayLabel = creature == "Rat" ? "Крыса" : creature == "Spider" ? "Паук" : label;
-            var mesh = creature == "Rat" || creature == "Spider" ? creature : label;
+            var english = creature == "Rat" || creature == "Spider" ? creature : label;
             // Creature rows always go on the Props shelf, even when the item data looks like a
             // weapon.
-            var d = new Decor(id, displayLabel, mesh, Mount.Floor, dataWeapon && creature == null ? Shelf.Weapons : Shelf.Props, pickable);
+            var d = new Decor(id, displayLabel, english, Mount.Floor, dataWeapon && creature == null ? Shelf.Weapons : Shelf.Props, pickable);
             // Recording the prefab here makes later copies of the same item return early at the
             // sourceItems check.
             RememberSource(d);
@@ -1018,7 +1017,7 @@ namespace Safehouse
             if (database != null) DiscoverTrinkets(database, extra);
             // FindObjectsOfTypeAll also returns inactive objects and loaded assets, not just
             // active scene objects.
-            var sources = UnityEngine.Resources.FindObjectsOfTypeAll<Item_Object>();
+            var sources = Resources.FindObjectsOfTypeAll<Item_Object>();
             foreach (var source in sources) DiscoverItem(source, extra);
             // New rows must be in items before Bind so they are bound in the same pass.
             Append(extra);
@@ -1187,11 +1186,11 @@ namespace Safehouse
         /// Returns the first shader, in the given order, that exists and is supported on this
         /// device. Throws InvalidOperationException when none qualifies.
         /// </summary>
-        private static UnityEngine.Shader Find(params string[] names)
+        private static Shader Find(params string[] names)
         {
             foreach (var name in names)
             {
-                var shader = UnityEngine.Shader.Find(name);
+                var shader = Shader.Find(name);
                 if (shader && shader.isSupported) return shader;
             }
             throw new InvalidOperationException("Decoration shader unavailable");
@@ -1238,7 +1237,7 @@ namespace Safehouse
         /// Embedded resources are named "decor." followed by the file name; a missing one throws
         /// FileNotFoundException.
         /// </summary>
-        private static System.IO.Stream Resource(string name)
+        private static Stream Resource(string name)
         { return Assembly.GetExecutingAssembly().GetManifestResourceStream("decor." + name) ?? throw new FileNotFoundException(name); }
         /// <summary>
         /// Builds a row's mesh from its embedded .meshbin file. The file holds an Int32 triangle
@@ -1249,7 +1248,7 @@ namespace Safehouse
         private void ReadModel(Decor d)
         {
             var vertices = new List<Vector3>(); var submeshes = new SortedDictionary<int, List<int>>();
-            using (var reader = new System.IO.BinaryReader(Resource(d.id + ".meshbin")))
+            using (var reader = new BinaryReader(Resource(d.id + ".meshbin")))
             {
                 int triangles = reader.ReadInt32();
                 for (int t = 0; t < triangles; t++)
@@ -1323,7 +1322,7 @@ namespace Safehouse
                 // seen counts only visible rows because of the short-circuit order, and visible
                 // row n sits on page n / 8. Rows without a template, rows with an icon and rows
                 // waiting to retry are passed over.
-                if (Safehouse.Catalog.Visible(d, shelf, query) && seen++ / PageSize == page && d.template && !d.icon && Time.unscaledTime >= d.previewRetry)
+                if (Visible(d, shelf, query) && seen++ / PageSize == page && d.template && !d.icon && Time.unscaledTime >= d.previewRetry)
                 {
                     // The retry time is set before rendering, so a failing row waits 15 seconds of
                     // unscaled time before its next try, whatever the time scale.

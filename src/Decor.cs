@@ -15,15 +15,15 @@ internal sealed class Decor {
   internal readonly bool pot;          // a potted plant
   internal readonly float previousExtent;  // largest side of the item's earlier model; 0 when none
   internal readonly bool flat;
-  internal UnityEngine.GameObject template;
+  internal GameObject template;
   internal string visualSource;
   internal PosterCrop defaultCrop;
-  internal UnityEngine.Texture2D posterImage;
-  internal UnityEngine.Bounds bounds;
+  internal Texture2D posterImage;
+  internal Bounds bounds;
   internal Vector3 lampAnchor;
   internal Vector3[] wicks;
   internal int giftPalette;
-  internal UnityEngine.Sprite badge;
+  internal Sprite badge;
   internal bool savedBadge;
   internal bool nativeTrinket;
   internal Item_Object trinketSource;
@@ -34,7 +34,7 @@ internal sealed class Decor {
   internal bool lastMatch;
   internal Mesh mesh;                     // fallback geometry
   internal Texture2D icon;
-  internal UnityEngine.Material[] materials;
+  internal Material[] materials;
 
   /// <summary>
   /// Potted plants sit in the Plants group but are not foliage.

@@ -71,7 +71,7 @@ namespace Safehouse
                     // exception falls back to anchors from the bounds.
                     if (piece.lightOn && piece.item == "candles" && def.wicks == null)
                         try { def.wicks = catalog.surfaces.WickAnchors(def); }
-                        catch (UnityEngine.UnityException) { def.wicks = CandleWicks.Fallback(def.bounds); }
+                        catch (UnityException) { def.wicks = CandleWicks.Fallback(def.bounds); }
                     CandleLight.Apply(current, def, piece.lightOn, catalog.lightArt);
                 }
             }

@@ -44,7 +44,7 @@ namespace Safehouse
                         out anchor, out hitNormal))
                 {
                     child.transform.position = anchor;
-                    normal = (go.transform.localToWorldMatrix.transpose.MultiplyVector(hitNormal)).normalized;
+                    normal = go.transform.localToWorldMatrix.transpose.MultiplyVector(hitNormal).normalized;
                 }
                 else child.transform.localPosition = b.center + normal * Vector3.Dot(normal, b.extents);
                 // Lifts the lens off the surface by 0.6% of span, clamped to 1.5–8 mm. For
