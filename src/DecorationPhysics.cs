@@ -23,16 +23,16 @@ internal sealed class DecorationPhysics : MonoBehaviour {
 
   internal static bool Pending(RoomView view, Piece piece) {
     GameObject node;
-    DecorationPhysics surfaces;
+    DecorationPhysics physics;
     return piece != null && piece.solid && view.objects.TryGetValue(piece.id, out node) &&
-      node != null && node.TryGetComponent(out surfaces) && surfaces.wanted && surfaces.waiting;
+      node != null && node.TryGetComponent(out physics) && physics.wanted && physics.waiting;
   }
 
   internal static void Apply(GameObject placed, Piece piece, Decor def) {
-    DecorationPhysics surfaces = placed.GetComponent<DecorationPhysics>();
-    if (surfaces == null && !piece.solid) return;
-    if (surfaces == null) surfaces = placed.AddComponent<DecorationPhysics>();
-    surfaces.Configure(piece, def);
+    DecorationPhysics physics = placed.GetComponent<DecorationPhysics>();
+    if (physics == null && !piece.solid) return;
+    if (physics == null) physics = placed.AddComponent<DecorationPhysics>();
+    physics.Configure(piece, def);
   }
 
   private void Configure(Piece piece, Decor def) {

@@ -19,11 +19,11 @@ internal sealed class EmitterArt : IDisposable {
     }
     // Fallback for a flame mesh that no loaded renderer uses; it takes the material found by exact
     // name.
-    var alt = Array.Find(Resources.FindObjectsOfTypeAll<Mesh>(),
+    var flame = Array.Find(Resources.FindObjectsOfTypeAll<Mesh>(),
       m => m.name == "FX_Candle_Flame" && m.bounds.size.y > 0.0001f);
-    if (alt == null) return;
-    var mt = Array.Find(Resources.FindObjectsOfTypeAll<Material>(), m => m.name == "FX_Candle_Flame");
-    if (mt != null) { nativeFlame = alt; flameMaterials = new[] { mt }; }
+    if (flame == null) return;
+    var material = Array.Find(Resources.FindObjectsOfTypeAll<Material>(), m => m.name == "FX_Candle_Flame");
+    if (material != null) { nativeFlame = flame; flameMaterials = new[] { material }; }
   }
   private Mesh nativeFlame;
   private Material hot, amber;
@@ -88,8 +88,7 @@ internal sealed class EmitterArt : IDisposable {
       Part(root, GlowMesh(), new[] { amber }, new Vector3(size * .65f, size, size * .65f), Vector3.zero);
     }
     // The hot core is about half the flame's width and height, drawn over the outer flame.
-    var ballT = new Vector3(.49f, .5f, .49f) * size;
-    Part(root, GlowMesh(), new[] { hot }, ballT, Vector3.up * .015f * size);
+    Part(root, GlowMesh(), new[] { hot }, new Vector3(.49f, .5f, .49f) * size, Vector3.up * .015f * size);
     return root;
   }
 

@@ -19,7 +19,7 @@ internal sealed class FurnitureSurfaces : System.IDisposable {
 	/// The probe colliders for a decoration, ready to be struck by a ray. Built once per decor and
 	/// cached until the query scene is gone.
 	/// </summary>
-	UnityEngine.Collider[] For(Decor d) {
+	Collider[] For(Decor d) {
 		if (!scene.IsValid() || !scene.isLoaded) {
 			// Cached colliders lived in the lost scene, so they are dropped with it.
 			probes.Clear();
@@ -66,26 +66,26 @@ internal sealed class FurnitureSurfaces : System.IDisposable {
 	/// </summary>
 	internal Vector3[] WickAnchors(Decor d) {
 		var b = d.bounds;
-		var y = new float[GRID * GRID];
+		var heights = new float[GRID * GRID];
 		// The grid is square, spanning the larger of the XZ extents around the centre of the bounds.
-		float extent = Mathf.Max(b.size.x, b.size.z) / GRID;
-		var probes = For(d); // once, not once per ray
+		float pitch = Mathf.Max(b.size.x, b.size.z) / GRID;
+		var colliders = For(d); // once, not once per ray
 		for (int j = 0; j < GRID; j++)
 			for (int i = 0; i < GRID; i++) {
-				var origin = new Vector3(b.center.x + (i + .5f - GRID / 2f) * extent,
-					b.max.y + .01f, b.center.z + (j + .5f - GRID / 2f) * extent);
+				var origin = new Vector3(b.center.x + (i + .5f - GRID / 2f) * pitch,
+					b.max.y + .01f, b.center.z + (j + .5f - GRID / 2f) * pitch);
 				var ray = new Ray(origin, Vector3.down);
 				// Rays start 0.01 above the bounds and reach 0.01 below them.
-				float dist = b.size.y + .02f, ceiling = float.NaN;
-				foreach (var c in probes) {
+				float dist = b.size.y + .02f, seat = float.NaN;
+				foreach (var c in colliders) {
 					RaycastHit h;
 					// A seat is a face that points back up; the nearest such hit wins.
-					if (c.Raycast(ray, out h, dist) && h.normal.y > 0.45f) { dist = h.distance; ceiling = h.point.y; }
+					if (c.Raycast(ray, out h, dist) && h.normal.y > 0.45f) { dist = h.distance; seat = h.point.y; }
 				}
 				// Row-major: cell (i, j) sits at j * GRID + i.
-				y[j * GRID + i] = ceiling; // NaN: nothing to sit on
+				heights[j * GRID + i] = seat; // NaN: nothing to sit on
 			}
-		return CandleWicks.Locate(b, y, GRID);
+		return CandleWicks.Locate(b, heights, GRID);
 	}
 
 	/// <summary>
@@ -108,8 +108,8 @@ internal sealed class FurnitureSurfaces : System.IDisposable {
 		// this rejects it cheaply.
 		if (!d.bounds.IntersectRay(probe, out float inside) || inside > best) return false;
 		bool hit = false;
-		var probes = For(d); // once, not once per ray
-		foreach (var c in probes) {
+		var colliders = For(d); // once, not once per ray
+		foreach (var c in colliders) {
 			RaycastHit h;
 			// Each later collider is limited to the nearest distance so far, so the loop ends on
 			// the closest hit.

@@ -97,9 +97,9 @@ internal sealed class Landing
             for (var i = 0; i < samples; i++)
             {
                 var angle = i * (Mathf.PI * 2 / 8);
-                var x = anchor + new Vector3(
+                var point = anchor + new Vector3(
                     Mathf.Cos(angle) * ring, 0, Mathf.Sin(angle) * ring);
-                if (!Column(x, out var spot, out var vertical)) continue;
+                if (!Column(point, out var spot, out var vertical)) continue;
                 var total = horizontal + vertical * vertical;
                 if (total >= best) continue;
                 best = total;

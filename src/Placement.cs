@@ -150,10 +150,10 @@ namespace Safehouse
             Vector3 origin = t.InverseTransformPoint(ray.origin);
             distance = (b.max.y - origin.y) / direction.y;
             if (distance < 0f || distance >= reach) return false;
-            Vector3 local_ = origin + direction * distance - center;
+            Vector3 offset = origin + direction * distance - center;
             // The opening is the top ellipse shrunk to 94%. Example: extents.x 0.1 accepts hits up
             // to 0.094 off center along x.
-            float fx = local_.x / (b.extents.x * 0.94f), fz = local_.z / (b.extents.z * 0.94f);
+            float fx = offset.x / (b.extents.x * 0.94f), fz = offset.z / (b.extents.z * 0.94f);
             return fx * fx + fz * fz <= 1f;
         }
 

@@ -279,8 +279,8 @@ namespace Safehouse {
                 // Return at once, since the choice may open the poster dialog or close the panel.
                 if ((onShelf || item.posterPreset >= 0 || PosterFrame.IsCustom(item)) && GUI.Button(card, GUIContent.none, button)) { ChooseDecoration(item, null); return; }
             }
-            bool totalAvailable = onShelf && room.layout.pieces.Count > 0, undoAvailable = onShelf && history.TryGetValue(room.key, out var stack) && stack.Count > 0;
-            if (Btn(R(24, 487, 352, 45), T("Выбрать размещённый предмет", "Edit a placed decoration"), totalAvailable)) { StartTool(null, null); return; }
+            bool editAvailable = onShelf && room.layout.pieces.Count > 0, undoAvailable = onShelf && history.TryGetValue(room.key, out var stack) && stack.Count > 0;
+            if (Btn(R(24, 487, 352, 45), T("Выбрать размещённый предмет", "Edit a placed decoration"), editAvailable)) { StartTool(null, null); return; }
             if (Btn(R(387, 487, 280, 45), T("Отменить последнюю правку", "Undo last edit"), undoAvailable)) Undo();
             var placementMode = solidPlacement ? T("С хватом", "Solid") : T("Сквозной", "Pass-through");
             if (Btn(R(677, 487, 167, 45), placementMode + " · " + K(Act.FreePlacement), true, solidPlacement)) TogglePlacement();
@@ -518,13 +518,13 @@ namespace Safehouse {
                 else if (CatalogOpen && controls.Down(Act.FreePlacement)) TogglePlacement(); return; }
             if (editing == null) {
                 if (!mainMenu && !gm.lockPlayerInput && !CL_GameManager.showCursor && Player && Player.cam && !Player.IsInteractionLocked() && !CommandConsole.IsConsoleVisible()) {
-                    var savedZone = Here();
-                    if (savedZone != null && savedZone.hasLamp) {
-                        var target = Placement.Pick(savedZone, catalog, Player.cam, 3f, true);
-                        if (target != null && SwitchArt.Supports(catalog.Get(target.item))) { lampTarget = target; savedZone.objects.TryGetValue(target.id, out outlineTarget); }
+                    var room = Here();
+                    if (room != null && room.hasLamp) {
+                        var target = Placement.Pick(room, catalog, Player.cam, 3f, true);
+                        if (target != null && SwitchArt.Supports(catalog.Get(target.item))) { lampTarget = target; room.objects.TryGetValue(target.id, out outlineTarget); }
                     }
-                    if (lampTarget != null && controls.Down(Act.Confirm)) { lampClickFrame = Time.frameCount; ToggleLamp(savedZone, lampTarget); return; }
-                    if (controls.Down(Act.Delete)) { if (savedZone != null) DeleteDecoration(savedZone, Player.cam); return; }
+                    if (lampTarget != null && controls.Down(Act.Confirm)) { lampClickFrame = Time.frameCount; ToggleLamp(room, lampTarget); return; }
+                    if (controls.Down(Act.Delete)) { if (room != null) DeleteDecoration(room, Player.cam); return; }
                     if (controls.Down(Act.Undo)) Undo();
                 }
                 return;
@@ -747,7 +747,7 @@ namespace Safehouse {
             var scene = SceneManager.GetActiveScene();
             // The departure scene is excluded by handle, since the scene being left and the one
             // being loaded are both named Game-Main.
-            return scene.name == GameScene && scene.handle != (SceneHandle)departureScene;
+            return scene.name == GameScene && scene.handle != departureScene;
         }
         M_Level DestinationRoom() {
             foreach (var item in Rooms.Branch?.levelTracker ?? new List<WorldLoader.LevelInfo>()) {

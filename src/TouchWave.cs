@@ -7,7 +7,7 @@ namespace Safehouse
     internal sealed class TouchWave : MonoBehaviour
     {
         private const int Segments = 24;
-        private readonly Vector3[] v = new Vector3[Segments * 2];
+        private readonly Vector3[] vertices = new Vector3[Segments * 2];
         private readonly bool[] visible = new bool[Segments * 2];
         private readonly List<int> triangles = new List<int>(Segments * 6);
         private GameObject owner;
@@ -76,7 +76,7 @@ namespace Safehouse
                         2f * start, out hit, out hitNormal) && Vector3.Dot(hitNormal, normal) > .25f;
                     // A 2 mm lift avoids z-fighting. Missed vertices keep stale positions but are
                     // left out of the triangles.
-                    if (visible[k]) v[k] = transform.InverseTransformPoint(hit + hitNormal * .002f);
+                    if (visible[k]) vertices[k] = transform.InverseTransformPoint(hit + hitNormal * .002f);
                 }
             }
             triangles.Clear();
@@ -88,7 +88,7 @@ namespace Safehouse
                 if (visible[a] && visible[a + 1] && visible[b] && visible[b + 1])
                 { triangles.Add(a); triangles.Add(a + 1); triangles.Add(b); triangles.Add(b); triangles.Add(a + 1); triangles.Add(b + 1); }
             }
-            mesh.Clear(); mesh.vertices = v; mesh.SetTriangles(triangles, 0);
+            mesh.Clear(); mesh.vertices = vertices; mesh.SetTriangles(triangles, 0);
             ink.color = new Color(1f, .98f, .92f, 1f - age);
         }
 
