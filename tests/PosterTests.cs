@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Safehouse.Tests
 {
-    // Job 11: custom posters from the player's own PNG and JPEG files.
+    // Custom posters from the player's own PNG and JPEG files.
     public class PosterTests
     {
         /// <summary>An RGB PNG, gradient pixels, written with zlib and real CRCs.</summary>
